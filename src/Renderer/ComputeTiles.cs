@@ -96,7 +96,7 @@ namespace Renderer
                 } 
                 else if (typeOfX == ENTITY_DIRECTIONALLIGHT || typeOfX == ENTITY_DIRECTIONALLIGHT_SHADOW)
                 {
-                    distanceX = float.MaxValue; ;
+                    distanceX = float.MinValue; ;
                 }
                 else {
                     float closestOnLightToCamera = (this.camera.worldToCameraMatrix * new Vector4(x.position.x, x.position.y, x.position.z, 1)).z + x.range;
@@ -110,7 +110,7 @@ namespace Renderer
                 }
                 else if (typeOfY == ENTITY_DIRECTIONALLIGHT || typeOfY == ENTITY_DIRECTIONALLIGHT_SHADOW)
                 {
-                    distanceY = float.MaxValue; ;    
+                    distanceY = float.MinValue; ;    
                 }
                 else
                 {
