@@ -51,7 +51,7 @@ public class PostFXSettings : ScriptableObject
 
 	public bool HasActiveEffects()
 	{
-		return sharpen || applyRedFilter || tonemapping != Tonemapping.None || bloom || groundFog;
+		return sharpen || applyRedFilter || tonemapping != Tonemapping.None || bloom || groundFog || fxaa || colorGrading;
 	}
 }
 }
