@@ -397,6 +397,7 @@ namespace Renderer
             
             DrawPrePass();
             context.DrawRenderers(cullingResults, ref drawSettings, ref filterSettings);
+            UpdateVirtualTexturing();
             
             DrawShadowmap();
             DrawSunShadowsAndAO();
@@ -608,7 +609,7 @@ namespace Renderer
                 VisibleLight visibleLight = visibleLights[i];
                 if (visibleLight.lightType == LightType.Directional)
                 {
-                    Lights_SetupDirectionalLight(dirLightCount++, ref visibleLight);
+                    Lights_SetupDirectionalLight(dirLightCount++, i, ref visibleLight);
 
                     if (dirLightCount >= maxDirLightCount)
                     {
@@ -622,11 +623,11 @@ namespace Renderer
             commandBuffer.SetGlobalVectorArray(dirLightShadowDataId, dirLightShadowData);
         }
 
-        void Lights_SetupDirectionalLight(int index, ref VisibleLight visibleLight)
+        void Lights_SetupDirectionalLight(int index, int visibleLightIndex, ref VisibleLight visibleLight)
         {
             dirLightColors[index] = visibleLight.finalColor;
             dirLightDirections[index] = -visibleLight.localToWorldMatrix.GetColumn(2);
-            dirLightShadowData[index] = ShadowPass_ReserveDirectionalShadows(visibleLight.light, index);
+            dirLightShadowData[index] = ShadowPass_ReserveDirectionalShadows(visibleLight.light, visibleLightIndex);
         }
 		
         private void DrawMainPass()
