@@ -73,6 +73,30 @@ namespace Renderer.Tests
             return GPULog.entries.Select(entry => entry.ToString()).ToList();
         }
 
+        protected static MultiDrawCommandRequest.DrawData.MultiDrawData SubMesh(uint startVertex, uint startIndex, uint indexCount, uint instanceCount = 0)
+        {
+            return new MultiDrawCommandRequest.DrawData.MultiDrawData { startVertex = startVertex, startIndex = startIndex, indexCount = indexCount, instanceCount = instanceCount };
+        }
+
+        // Rocks: two draw data, of two sub-meshes and of one, with six instances
+        protected static MultiDrawCommandRequest RocksRequest()
+        {
+            var translations = Enumerable.Range(0, 6).Select(i => TranslationMatrix.Create(new Vector3(i, 0f, 10f), Vector3.zero, 1f)).ToArray();
+            return new MultiDrawCommandRequest(translations, new[]
+            {
+                new MultiDrawCommandRequest.DrawData(new[] { SubMesh(0, 0, 36, 2), SubMesh(24, 36, 60, 1) }, new Mesh(), new Material(Shader.Find("Custom/Rocks")), 0, 3),
+                new MultiDrawCommandRequest.DrawData(new[] { SubMesh(64, 96, 12, 3) }, new Mesh(), new Material(Shader.Find("Custom/Stones")), 3, 3)
+            });
+        }
+
+        // Grass: two detail sub-meshes drawn with one material
+        protected static void SetupGrass()
+        {
+            var terrain = new Texture2D(16, 16, TextureFormat.RGBA32, false, true) { name = "Terrain" };
+            CameraRenderer.Instance.SetupDetail(new Mesh(), new[] { new DetailPlacement.MultiDrawMaterial(new Material(Shader.Find("Custom/Grass")), 0, 2) },
+                terrain, terrain, terrain, 100f, new Vector2(500f, 500f), new[] { SubMesh(0, 0, 6), SubMesh(4, 6, 12) }, new[] { 0, 1 });
+        }
+
         protected static GPUCommand Entry(string line)
         {
             return GPULog.entries.First(entry => entry.ToString() == line);
