@@ -16,7 +16,7 @@ namespace UnityEngine.Rendering
         public readonly object[] args;
         internal Action onExecute;
 
-        public GPUCommand(string name, object[] args)
+        internal GPUCommand(string name, object[] args)
         {
             this.name = name;
             this.args = args;
