@@ -109,6 +109,23 @@ namespace Renderer.Tests
                 // drawn once the first placement has made its buffers
                 Assert.Equal(distance > 50f, log.Contains("RenderMeshIndirect Custom/Grass GraphicsBuffer(2x20) 2 0"));
             }
+
+            // passed again with three sub-meshes: every buffer sized by them is made anew before the details are drawn from it
+            var terrain = new Texture2D(16, 16, TextureFormat.RGBA32, false, true);
+            CameraRenderer.Instance.SetupDetail(new Mesh(), new[] { new DetailPlacement.MultiDrawMaterial(new Material(Shader.Find("Custom/Grass")), 0, 3) },
+                terrain, terrain, terrain, 100f, new Vector2(500f, 500f), new[] { SubMesh(0, 0, 6), SubMesh(4, 6, 12), SubMesh(12, 18, 24) }, new[] { 0, 1, 2 });
+
+            var again = RenderFrame(pipeline, camera);
+
+            Assert.DoesNotContain(again, line => line.StartsWith("RenderMeshIndirect Custom/Grass GraphicsBuffer(2x20)"));
+            AssertInOrder(again,
+                $"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)",
+                $"SetComputeBufferParam {placement} SetupBatchData _InstanceCountPerBatch GraphicsBuffer(3x4)",
+                $"SetComputeBufferParam {placement} IndexToInstance _InstanceCountPerBatch GraphicsBuffer(3x4)");
+            var ids = new int[3];
+            ((GraphicsBuffer)Entry($"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)").args[3]).GetData(ids);
+            Assert.Equal(new[] { 0, 1, 2 }, ids);
+            Assert.Contains("RenderMeshIndirect Custom/Grass GraphicsBuffer(3x20) 3 0", RenderFrame(pipeline, camera));
         }
     }
 }

@@ -131,6 +131,8 @@ namespace Renderer
                     };
                 }
                 multidrawCommandBuffer.SetData(indirectData);
+                if (instanceCountPerBatchBuffer != null) { instanceCountPerBatchBuffer.Release(); instanceCountPerBatchBuffer.Dispose(); instanceCountPerBatchBuffer = null; }
+                if (idToDrawIDBuffer != null) { idToDrawIDBuffer.Release(); idToDrawIDBuffer.Dispose(); idToDrawIDBuffer = null; }
 
             }
 
@@ -226,7 +228,7 @@ namespace Renderer
 
         public void Draw()
         {
-            if (translationBuffer != null && multiDrawMaterials!=null)
+            if (translationBuffer != null && multiDrawMaterials!=null && multiDrawCommandLength == multiDrawData.Length)
             {
                 for (int i = 0; i < multiDrawMaterials.Length; i++)
                 {
