@@ -143,6 +143,10 @@ namespace Renderer.Tests
             pipeline.Dispose();
 
             Assert.All(buffers, buffer => Assert.False(buffer.IsValid()));
+
+            // as when the asset changes: a new pipeline, and the disposed one's renderer is called no more
+            var log = RenderFrame(MakeAsset(new PostFXSettings()).EngineCreatePipeline(), camera);
+            Assert.DoesNotContain(log, line => line.StartsWith("RenderMeshIndirect"));
         }
     }
 }

@@ -490,6 +490,7 @@ namespace Renderer
 
         public void Dispose()
         {
+            RenderPipelineManager.beginCameraRendering -= OnBeginCameraRendering;
             DisposeMainPass();
             DisposeVirtualTexturing();
             DisposeDecalPass();
