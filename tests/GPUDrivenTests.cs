@@ -82,6 +82,28 @@ namespace Renderer.Tests
         }
 
         [Fact]
+        public void EachMultiDrawCommandIsCulledWithItsOwnInstanceToBatchTable()
+        {
+            Application.isPlaying = true;
+            var camera = MakeCamera("Main Camera");
+            var pipeline = MakeAsset(new PostFXSettings()).EngineCreatePipeline();
+            CameraRenderer.Instance.AddMultiDrawCommand(RocksRequest());
+            // as many instances as the rocks, in other batches: one, then five
+            CameraRenderer.Instance.AddMultiDrawCommand(new MultiDrawCommandRequest(RocksRequest().translations, new[]
+            {
+                new MultiDrawCommandRequest.DrawData(new[] { SubMesh(0, 0, 36, 1), SubMesh(24, 36, 60, 5) }, new Mesh(), new Material(Shader.Find("Custom/Trees")), 0, 6)
+            }));
+
+            var log = RenderFrame(pipeline, camera);
+
+            const string lut = "SetComputeBufferParam Shaders/Compute/Culling/Culling CSCulling _InstanceToBatchLUT GraphicsBuffer(6x4)";
+            Assert.Equal(2, log.Count(line => line == lut));
+            var batches = new int[6];
+            ((GraphicsBuffer)Entry(lut).args[3]).GetData(batches);
+            Assert.Equal(new[] { 0, 1, 1, 1, 1, 1 }, batches);
+        }
+
+        [Fact]
         public void DetailsArePlacedByDistanceToGroundAndDrawnPerMaterial()
         {
             Application.isPlaying = true;

@@ -117,19 +117,21 @@ namespace Renderer
 
                 // allocate new buffer
                 instanceToBatchLUTBuffer = new GraphicsBuffer(Target.Structured, GraphicsBuffer.UsageFlags.LockBufferForWrite, numInstances, sizeof(int));
-                NativeArray<int> data = instanceToBatchLUTBuffer.LockBufferForWrite<int>(0, numInstances);
-                int currentIndex = 0;
-                for (int i = 0; i < len; ++i)
-                {
-                    int count = (int)multiDrawCommands[i].instanceCount;
-                    for (int j = 0; j < count; ++j)
-                    {
-                        data[currentIndex] = i;
-                        ++currentIndex;
-                    }
-                }
-                instanceToBatchLUTBuffer.UnlockBufferAfterWrite<int>(numInstances);
             }
+
+            // fill the instance to batch table for these commands
+            NativeArray<int> data = instanceToBatchLUTBuffer.LockBufferForWrite<int>(0, numInstances);
+            int currentIndex = 0;
+            for (int i = 0; i < len; ++i)
+            {
+                int count = (int)multiDrawCommands[i].instanceCount;
+                for (int j = 0; j < count; ++j)
+                {
+                    data[currentIndex] = i;
+                    ++currentIndex;
+                }
+            }
+            instanceToBatchLUTBuffer.UnlockBufferAfterWrite<int>(numInstances);
 
             if (instancesPerBatchBuffer == null || instancesPerBatchBuffer.count < len)
             {
