@@ -178,7 +178,7 @@ namespace Renderer.PostProcessing
                 settings.ShadowsMidtonesHighlights.highLightsEnd
             ));
 
-            return targetID;
+            return sourceID;
         }
         
         protected override string ShaderLocation()
