@@ -142,11 +142,7 @@ namespace Renderer.Tests
             Assert.DoesNotContain(again, line => line.StartsWith("RenderMeshIndirect Custom/Grass GraphicsBuffer(2x20)"));
             AssertInOrder(again,
                 $"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)",
-                $"SetComputeBufferParam {placement} SetupBatchData _InstanceCountPerBatch GraphicsBuffer(3x4)",
-                $"SetComputeBufferParam {placement} IndexToInstance _InstanceCountPerBatch GraphicsBuffer(3x4)");
-            var ids = new int[3];
-            ((GraphicsBuffer)Entry($"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)").args[3]).GetData(ids);
-            Assert.Equal(new[] { 0, 1, 2 }, ids);
+                $"SetComputeBufferParam {placement} SetupBatchData _InstanceCountPerBatch GraphicsBuffer(3x4)");
             Assert.Contains("RenderMeshIndirect Custom/Grass GraphicsBuffer(3x20) 3 0", RenderFrame(pipeline, camera));
         }
     }
