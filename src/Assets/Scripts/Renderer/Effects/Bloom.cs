@@ -103,7 +103,7 @@ namespace Renderer.PostProcessing
             int toID = bloomPyramidID[1];
 
             commandBuffer.GetTemporaryRT(bloomPrefilterID, width, height, 0, FilterMode.Bilinear, format);
-            Blit(sourceID, bloomPrefilterID, Material, settings.antiBrightFlicker? 1 : 0);
+            Blit(sourceID, bloomPrefilterID, Material, (int)(settings.antiBrightFlicker? Pass.BloomPrefilterAntiFlicker : Pass.BloomPrefilter));
             
             width /= 2;
 			height /= 2;
@@ -137,8 +137,8 @@ namespace Renderer.PostProcessing
                 commandBuffer.GetTemporaryRT(midID, width, height, 0, FilterMode.Bilinear, format);
                 commandBuffer.GetTemporaryRT(toID, width, height, 0, FilterMode.Bilinear, format);
                 
-                Blit(fromID, midID, Material, 2);
-                Blit(midID, toID, Material, 3);
+                Blit(fromID, midID, Material, (int)Pass.BloomHorizontalDownsample);
+                Blit(midID, toID, Material, (int)Pass.BloomVerticalDownsample);
                 
                 fromID = toID;
                 width /= 2;
