@@ -118,7 +118,7 @@ namespace Renderer
                 }
                 multidrawCommandBuffer = new GraphicsBuffer(GraphicsBuffer.Target.IndirectArguments,
                                                                               multiDrawData.Length,
-                                                                              sizeof(uint) * 5);
+                                                                              GraphicsBuffer.IndirectDrawIndexedArgs.size);
                 var indirectData = new GraphicsBuffer.IndirectDrawIndexedArgs[multiDrawData.Length];
                 for (int i = 0; i < multiDrawData.Length; i++)
                 {
