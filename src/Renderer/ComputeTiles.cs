@@ -185,8 +185,8 @@ namespace Renderer
             commandBuffer.SetGlobalBuffer(cBuffer_lightsID, cBuffer_lights);
             commandBuffer.SetGlobalInt(totalVisibleLightCountID, totalLightCount);
             commandBuffer.SetGlobalInt(indexOfLastDirectionalLightID, indexOfLastDirectionalLight);
-            commandBuffer.SetGlobalVector(tileSizeID, new Vector4(1f / (float)TILE_COUNT_X, 
-                                                                  1f / (float)TILE_COUNT_Y, 
+            commandBuffer.SetGlobalVector(tileSizeID, new Vector4(1f / TILE_COUNT_X, 
+                                                                  1f / TILE_COUNT_Y, 
                                                                   Screen.width/ (float)TILE_COUNT_X,
                                                                   Screen.height / (float)TILE_COUNT_Y));
         }

@@ -297,10 +297,10 @@ namespace Renderer
                 if (rpData.createBlurredBackgroundForUI)
                 {
                     int size = 8;
-                    commandBuffer.GetTemporaryRT(rpData.blurredSceneForUIID, (int)(camera.pixelWidth / size), (int)(camera.pixelHeight / size), 0,
+                    commandBuffer.GetTemporaryRT(rpData.blurredSceneForUIID, camera.pixelWidth / size, camera.pixelHeight / size, 0,
                         FilterMode.Bilinear, RenderTextureFormat.ARGB32);
                     int tempRT = Shader.PropertyToID("_TempRT523452");
-                    commandBuffer.GetTemporaryRT(tempRT, (int)(camera.pixelWidth / size), (int)(camera.pixelHeight / size), 0,
+                    commandBuffer.GetTemporaryRT(tempRT, camera.pixelWidth / size, camera.pixelHeight / size, 0,
                         FilterMode.Bilinear, RenderTextureFormat.ARGB32);
                     
                     if (downsampleMat == null)
