@@ -10,8 +10,7 @@ namespace Renderer
 
         public static int Size()
         {
-            var totalSize = (0 + 4 + 4 + 4) * 4;
-            return totalSize;
+            return (0 + 4 + 4 + 4) * 4;
         }
 
         public static void Convert4x4ToTranslationMatrix(ref Matrix4x4 m, ref TranslationMatrix m43)
