@@ -904,12 +904,12 @@ namespace Renderer
             if (virtualTexturingFeedbackBuffer == null)
             {
                 virtualTexturingFeedbackBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, vtTextureCountMax, VirtualTexturingFeedbackData.Size());
-                VirtualTexturingFeedbackData[] dd = new VirtualTexturingFeedbackData[vtTextureCountMax];
-                for (int i = 0; i < dd.Length; i++)
+                VirtualTexturingFeedbackData[] feedbackData = new VirtualTexturingFeedbackData[vtTextureCountMax];
+                for (int i = 0; i < feedbackData.Length; i++)
                 {
-                    dd[i].count = 0;
+                    feedbackData[i].count = 0;
                 }
-                virtualTexturingFeedbackBuffer.SetData(dd);
+                virtualTexturingFeedbackBuffer.SetData(feedbackData);
             }
 
             if (vtTextureArray == null)
