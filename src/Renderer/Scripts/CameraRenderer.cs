@@ -934,7 +934,7 @@ namespace Renderer
         {
             if (request.done || request.hasError)
             {
-                if (request.done && vtTextureArray != null)
+                if (request.done && !request.hasError && vtTextureArray != null)
                 {
                     var data = request.GetData<VirtualTexturingFeedbackData>();
                     for (int i = 0; i < data.Length; i++)
