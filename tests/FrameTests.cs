@@ -36,6 +36,11 @@ namespace Renderer.Tests
                 "DrawProcedural Hidden/PostProcessing/Downsample 0",
                 "Submit");
             Assert.Equal("Submit", log.Last());
+
+            // a width that is no multiple of 8: the thread groups reach its last pixels too
+            Screen.width = 1366;
+            log = RenderFrame(new PostFXSettings(), camera);
+            Assert.Equal(4, log.Count(line => line.StartsWith("DispatchCompute") && line.EndsWith(" 171 90 1")));
         }
 
         [Fact]

@@ -788,18 +788,18 @@ namespace Renderer
                 commandBuffer.GetTemporaryRT(sunShadowAndAORenderTargetID, resWidth, resHeight, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear, 1, true);
                 commandBuffer.SetComputeTextureParam(sunShadowAndAOCS, sunShadowAndAOCSIndex, "_SunShadowsAndAO_RW", sunShadowAndAORenderTargetID);
                 commandBuffer.SetComputeTextureParam(sunShadowAndAOCS, sunShadowAndAOCSIndex, "_DepthBuffer", prePassDepthBufferID);
-                commandBuffer.DispatchCompute(sunShadowAndAOCS, sunShadowAndAOCSIndex, resWidth / 8, resHeight / 8, 1);
+                commandBuffer.DispatchCompute(sunShadowAndAOCS, sunShadowAndAOCSIndex, (resWidth + 7) / 8, (resHeight + 7) / 8, 1);
                 
                 commandBuffer.GetTemporaryRT(sunShadowAndAOTempRenderTargetID, resWidth, resHeight, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear, 1, true);
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurXCSIndex, "_InputTex", sunShadowAndAORenderTargetID);
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurXCSIndex, "_OutputTex", sunShadowAndAOTempRenderTargetID);
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurXCSIndex, "_DepthBuffer", prePassDepthBufferID);
-                commandBuffer.DispatchCompute(smartBlurCS, smartBlurXCSIndex, resWidth / 8, resHeight / 8, 1);
+                commandBuffer.DispatchCompute(smartBlurCS, smartBlurXCSIndex, (resWidth + 7) / 8, (resHeight + 7) / 8, 1);
                 
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurYCSIndex, "_InputTex", sunShadowAndAOTempRenderTargetID);
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurYCSIndex, "_OutputTex", sunShadowAndAORenderTargetID);
                 commandBuffer.SetComputeTextureParam(smartBlurCS, smartBlurYCSIndex, "_DepthBuffer", prePassDepthBufferID);
-                commandBuffer.DispatchCompute(smartBlurCS, smartBlurYCSIndex, resWidth / 8, resHeight / 8, 1);
+                commandBuffer.DispatchCompute(smartBlurCS, smartBlurYCSIndex, (resWidth + 7) / 8, (resHeight + 7) / 8, 1);
                 commandBuffer.ReleaseTemporaryRT(sunShadowAndAOTempRenderTargetID);
                 
                 ExecuteCommandBuffer();
@@ -925,7 +925,7 @@ namespace Renderer
             
             commandBuffer.SetComputeBufferParam(vtFeedbackCS, vtAnalyzeFeedbackCSIndex, "_FeedbackBuffer", virtualTexturingFeedbackBuffer);
             commandBuffer.SetComputeTextureParam(vtFeedbackCS, vtAnalyzeFeedbackCSIndex, "_FeedbackTexture", prePassRenderTargetID);
-            commandBuffer.DispatchCompute(vtFeedbackCS, vtAnalyzeFeedbackCSIndex, camera.pixelWidth / 8, camera.pixelHeight / 8, 1);
+            commandBuffer.DispatchCompute(vtFeedbackCS, vtAnalyzeFeedbackCSIndex, (camera.pixelWidth + 7) / 8, (camera.pixelHeight + 7) / 8, 1);
             commandBuffer.RequestAsyncReadback(virtualTexturingFeedbackBuffer, OnNewVTFeedback);
             
             requestingVTFeedback = true;
