@@ -133,7 +133,8 @@ namespace Renderer.Tests
             SetupGrass();
             RenderFrame(pipeline, camera);
 
-            var owned = new[] { "_CullingBuffer", "_InstanceToBatchLUT", "_InstancesPerBatch", "_BatchInstanceOffsetAndCount", "_Tiles", "_ZBins", "_VisibleLights" };
+            var owned = new[] { "_CullingBuffer", "_InstanceToBatchLUT", "_InstancesPerBatch", "_BatchInstanceOffsetAndCount", "_Tiles", "_ZBins", "_VisibleLights",
+                "_MultiDrawCommands", "_MultiDrawTranslationBuffer", "_MultiDrawIndexToInstance" };
             var buffers = new HashSet<GPUBuffer>();
             foreach (var entry in GPULog.entries.Where(entry => entry.args.Length > 0 && entry.args.Last() is GPUBuffer))
             {
@@ -142,7 +143,7 @@ namespace Renderer.Tests
                     buffers.Add((GPUBuffer)entry.args.Last());
                 }
             }
-            Assert.Equal(4 + 3 + 6, buffers.Count);
+            Assert.Equal(4 + 3 + 6 + 3, buffers.Count);
             Assert.All(buffers, buffer => Assert.True(buffer.IsValid()));
 
             pipeline.Dispose();

@@ -122,6 +122,11 @@ namespace UnityEngine.Rendering
 
         public void Clear() => entries.Clear();
 
+        // Unity frees the buffer's native memory; the stand-in holds none
+        public void Release()
+        {
+        }
+
         public void BeginSample(string name) => Add("BeginSample", name);
         public void EndSample(string name) => Add("EndSample", name);
         public void EnableShaderKeyword(string keyword) => Add("EnableShaderKeyword", keyword);

@@ -514,6 +514,30 @@ namespace Renderer
             {
                 computeTiles.Dispose();
             }
+            for (int i = 0; i < drawCommands.Count; i++)
+            {
+                drawCommands[i].multiDrawCommandsBuffer.Dispose();
+                drawCommands[i].multiDrawTranslationBuffer.Dispose();
+                drawCommands[i].multiDrawIndexToInstanceBuffer.Dispose();
+            }
+            drawCommands.Clear();
+
+            commandBuffer.Release();
+            externalCommandBuffer.Release();
+            foreach (UnityEngine.Object created in new UnityEngine.Object[] { downsampleMat, blurMat, blurredSceneTexDummy })
+            {
+                if (created != null)
+                {
+                    if (Application.isPlaying)
+                    {
+                        UnityEngine.Object.Destroy(created);
+                    }
+                    else
+                    {
+                        UnityEngine.Object.DestroyImmediate(created);
+                    }
+                }
+            }
         }
 
         void SetupDecalPass()
