@@ -144,6 +144,14 @@ namespace Renderer.Tests
                 $"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)",
                 $"SetComputeBufferParam {placement} SetupBatchData _InstanceCountPerBatch GraphicsBuffer(3x4)");
             Assert.Contains("RenderMeshIndirect Custom/Grass GraphicsBuffer(3x20) 3 0", RenderFrame(pipeline, camera));
+
+            // passed again with as many sub-meshes and another id-to-draw mapping: placement reads the new one
+            CameraRenderer.Instance.SetupDetail(new Mesh(), new[] { new DetailPlacement.MultiDrawMaterial(new Material(Shader.Find("Custom/Grass")), 0, 3) },
+                terrain, terrain, terrain, 100f, new Vector2(500f, 500f), new[] { SubMesh(0, 0, 6), SubMesh(4, 6, 12), SubMesh(12, 18, 24) }, new[] { 2, 0, 1 });
+            RenderFrame(pipeline, camera);
+            var idToDrawID = new int[3];
+            ((GraphicsBuffer)Entry($"SetComputeBufferParam {placement} PlaceDetails _idToDrawID GraphicsBuffer(3x4)").args[3]).GetData(idToDrawID);
+            Assert.Equal(new[] { 2, 0, 1 }, idToDrawID);
         }
     }
 }

@@ -84,6 +84,7 @@ namespace Renderer
             this.multiDrawData = multiDrawData;
             this.terrainSize = terrainSize;
             this.idToDrawID = idToDrawID;
+            multiDrawCommandLength = -1;
         }
 
         int multiDrawCommandLength = -1;
