@@ -62,7 +62,15 @@ namespace Renderer
         {
             TextureFormat targetFormat = ConvertTextureFormat(targetRT.format);
             Texture2D tex = new Texture2D(targetRT.width, targetRT.height, targetFormat, false, targetRT.sRGB == false);
-            tex.LoadRawTextureData(data);
+            try
+            {
+                tex.LoadRawTextureData(data);
+            }
+            catch
+            {
+                Object.Destroy(tex);
+                throw;
+            }
             tex.Apply();
 
             RenderTextureFormat format = targetRT.format;
